@@ -983,7 +983,8 @@ namespace Garvilor.User.Service.Service
             {
                 throw new ArgumentNullException();
             }
-            return new SMSBrandNameServiceProxy(apiKey, secretKey, brandName, "https://api.abenla.com");
+            var baseUrl = AppSettingsUtil.GetAppSettingString(Constants.APPSETTINGS_SMS_BASE_URL);
+            return new SMSBrandNameServiceProxy(apiKey, secretKey, brandName, string.IsNullOrEmpty(baseUrl) ? "https://api.abenla.com" : baseUrl);
         }
 
         private async Task SendOTP(string phone)
@@ -1073,7 +1074,7 @@ namespace Garvilor.User.Service.Service
                 lifetime: expire,
                 audiences: new string[] { IdentityServerConstants.StandardScopes.OpenId, "garvilor.app" },
                 scopes: new string[] { "garvilor.app" },
-                claims: claims);
+                additionalClaims: claims);
             return new UserTokenResponse
             {
                 access_token = token,

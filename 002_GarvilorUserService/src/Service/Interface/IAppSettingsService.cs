@@ -1,0 +1,7 @@
+namespace Garvilor.User.Service.Service.Interface
+{
+    public interface IAppSettingsService
+    {
+        void LoadAppSettings();
+    }
+}

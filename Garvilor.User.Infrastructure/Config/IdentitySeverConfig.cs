@@ -1,0 +1,10 @@
+namespace Garvilor.User.Infrastructure.Config
+{
+    public static class IdentitySeverConfig
+    {
+        /// <summary>
+        /// The client id put in the tokens that UsersService issues.
+        /// </summary>
+        public const string GARVILOR_SCOPE_DEFAULT = "garvilor.app";
+    }
+}
