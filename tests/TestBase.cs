@@ -65,7 +65,7 @@ namespace Garvilor.User.Tests
             return user;
         }
 
-        public void Dispose()
+        public virtual void Dispose()
         {
             Scope.Dispose();
             Provider.Dispose();
