@@ -1,5 +1,4 @@
 using Garvilor.User.Base;
-using Garvilor.User.Base.Utils;
 using Garvilor.User.Infrastructure.Entity;
 using Garvilor.User.Service.Model;
 using Garvilor.User.Service.Service.Interface;
@@ -71,8 +70,6 @@ namespace Garvilor.User.Tests
         [Fact]
         public void Contacts_AreAddedFoundUpdatedAndDeleted()
         {
-            var folder = Path.Combine(Path.GetTempPath(), "garvilor-tests-" + Guid.NewGuid().ToString("N"));
-            AppSettingsUtil.SetAppSettings(new Dictionary<string, string> { [Constants.APPSETTINGS_FILEUPLOAD_IMAGE_URL] = folder });
             var user = CreateUser("an", "+84912345678");
             SignIn(user.Id);
             Users.Update(user.Id, new UserUpdateModel { FullName = "Nguyễn An" });
@@ -90,7 +87,7 @@ namespace Garvilor.User.Tests
 
             var byId = (ContactModel)Users.GetContact(contactId).Data;
             var file = Assert.Single(JsonConvert.DeserializeObject<List<string>>(byId.Pharmacys));
-            Assert.Equal(new byte[] { 1, 2 }, File.ReadAllBytes(Path.Combine(folder, file)));
+            Assert.Equal(new byte[] { 1, 2 }, File.ReadAllBytes(Path.Combine(UploadFolder, file)));
             Assert.EndsWith(".pdf", file);
             Assert.Equal(contactId, ((ContactModel)Users.GetContact(byId.Barcode).Data).Id);
 
@@ -109,7 +106,6 @@ namespace Garvilor.User.Tests
             SignIn(CreateUser("binh", "+84912345679").Id);
             Assert.Throws<InvalidOperationException>(() => Users.GetContact(self.Id));
             Assert.Null(Users.GetMyContact().Data);
-            Directory.Delete(folder, true);
         }
     }
 }

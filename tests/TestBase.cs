@@ -1,3 +1,4 @@
+using Garvilor.User.Base;
 using Garvilor.User.Base.Utils;
 using Garvilor.User.Infrastructure.Data;
 using Garvilor.User.Infrastructure.Entity;
@@ -10,6 +11,7 @@ using Microsoft.Extensions.DependencyInjection;
 using Microsoft.IdentityModel.Tokens;
 using System;
 using System.Collections.Generic;
+using System.IO;
 using System.Security.Claims;
 using System.Security.Cryptography;
 using Xunit;
@@ -27,6 +29,8 @@ namespace Garvilor.User.Tests
         protected readonly SqliteConnection Connection = new SqliteConnection("Data Source=:memory:");
         protected readonly ServiceProvider Provider;
         protected readonly IServiceScope Scope;
+        // Where FileUtils writes the uploads of this test.
+        protected readonly string UploadFolder = Path.Combine(Path.GetTempPath(), "garvilor-tests-" + Guid.NewGuid().ToString("N"));
 
         protected TestBase()
         {
@@ -37,7 +41,7 @@ namespace Garvilor.User.Tests
             Provider = services.BuildServiceProvider();
             Scope = Provider.CreateScope();
             Context.Database.EnsureCreated();
-            AppSettingsUtil.SetAppSettings(new Dictionary<string, string>());
+            AppSettingsUtil.SetAppSettings(new Dictionary<string, string> { [Constants.APPSETTINGS_FILEUPLOAD_IMAGE_URL] = UploadFolder });
             SignIn(0);
         }
 
@@ -65,11 +69,15 @@ namespace Garvilor.User.Tests
             return user;
         }
 
-        public virtual void Dispose()
+        public void Dispose()
         {
             Scope.Dispose();
             Provider.Dispose();
             Connection.Dispose();
+            if (Directory.Exists(UploadFolder))
+            {
+                Directory.Delete(UploadFolder, true);
+            }
         }
     }
 }

@@ -1,5 +1,4 @@
 using Garvilor.User.Base;
-using Garvilor.User.Base.Utils;
 using Garvilor.User.Infrastructure.Entity;
 using Garvilor.User.Service.Model;
 using Garvilor.User.Service.Service.Interface;
@@ -16,14 +15,8 @@ namespace Garvilor.User.Tests
     {
         private static readonly byte[] Png = { 0x89, 0x50, 0x4E, 0x47, 0x0D, 0x0A, 0x1A, 0x0A, 1, 2, 3 };
         private static readonly byte[] Jpg = { 0xFF, 0xD8, 0xFF, 0xE0, 4, 5, 6 };
-        private readonly string _uploadFolder = Path.Combine(Path.GetTempPath(), "garvilor-tests-" + Guid.NewGuid().ToString("N"));
 
         private IUsersService Users => Get<IUsersService>();
-
-        public UsersTests()
-        {
-            AppSettingsUtil.SetAppSettings(new Dictionary<string, string> { [Constants.APPSETTINGS_FILEUPLOAD_IMAGE_URL] = _uploadFolder });
-        }
 
         [Fact]
         public void GetUser_GivesTheNamesOfWardDistrictAndProvince()
@@ -88,8 +81,8 @@ namespace Garvilor.User.Tests
 
             var view = (UserViewModel)updated.Data;
             Assert.Equal(("Nguyễn Văn An", "+84912345678"), (view.FullName, view.PhoneNumber));
-            Assert.Equal(Png, File.ReadAllBytes(Path.Combine(_uploadFolder, view.Avatar)));
-            Assert.Equal(Jpg, File.ReadAllBytes(Path.Combine(_uploadFolder, $"personal_card_{user.Id}_front.jpg")));
+            Assert.Equal(Png, File.ReadAllBytes(Path.Combine(UploadFolder, view.Avatar)));
+            Assert.Equal(Jpg, File.ReadAllBytes(Path.Combine(UploadFolder, $"personal_card_{user.Id}_front.jpg")));
             Assert.Equal($"personal_card_{user.Id}_back.png", view.IDBack);
             var contact = (ContactModel)Users.GetMyContact().Data;
             Assert.Equal(("Nguyễn Văn An", "11" + contact.Id.ToString("D10")), (contact.FullName, contact.Barcode));
@@ -108,7 +101,7 @@ namespace Garvilor.User.Tests
 
             Context.Entry(user).Reload();
             Assert.Equal(($"avatar_{user.Id}.jpg", $"personal_card_{user.Id}_front.png"), (user.Avatar, user.IDFront));
-            Assert.True(File.Exists(Path.Combine(_uploadFolder, user.IDFront)));
+            Assert.True(File.Exists(Path.Combine(UploadFolder, user.IDFront)));
             Assert.Throws<ArgumentException>(() => Users.UploadAvarta(new UserUploadAvatarModel { Avatar = new byte[Constants.IMAGE_MAX_SIZE_AVATAR + 1] }));
             SignIn(999);
             Assert.Equal(HttpStatusCode.NotFound, Users.UploadAvarta(new UserUploadAvatarModel { Avatar = Jpg }).StatusCode);
@@ -132,15 +125,6 @@ namespace Garvilor.User.Tests
             Assert.True(blanked.IsGDPRRemoved && blanked.InActive);
             Assert.Equal(("**", "**", "**"), (blanked.FullName, blanked.PhoneNumber, blanked.PasswordHash));
             Assert.True(Context.ApplicationUsers.Single(x => x.Id == locked.Id).InActive);
-        }
-
-        public override void Dispose()
-        {
-            base.Dispose();
-            if (Directory.Exists(_uploadFolder))
-            {
-                Directory.Delete(_uploadFolder, true);
-            }
         }
     }
 }
