@@ -104,7 +104,7 @@ namespace Garvilor.User.Tests
             Assert.Equal(self.Id, Assert.Single(Context.Contacts).Id);
 
             SignIn(CreateUser("binh", "+84912345679").Id);
-            Assert.Throws<InvalidOperationException>(() => Users.GetContact(self.Id));
+            Assert.Equal(HttpStatusCode.NotFound, Users.GetContact(self.Id).StatusCode);
             Assert.Null(Users.GetMyContact().Data);
         }
     }

@@ -82,16 +82,17 @@ namespace Garvilor.User.Tests
             var companyId = AddCompany("Owner");
             var first = AddAgency(companyId, "A");
             var second = AddAgency(companyId, "B");
-            var foreign = AddAgency(AddCompany("Other"), "C");
+            var otherCompanyId = AddCompany("Other");
+            var foreign = AddAgency(otherCompanyId, "C");
             var user = CreateUser("staff", "+84900000001");
 
+            Agencies.GrandUserPermission(new AgencyUserRegisterModel { CompanyId = otherCompanyId, UserId = user.Id, AgencyIds = new List<int> { foreign } });
             Agencies.GrandUserPermission(new AgencyUserRegisterModel { CompanyId = companyId, UserId = user.Id, AgencyIds = new List<int> { first } });
             Agencies.GrandUserPermission(new AgencyUserRegisterModel { CompanyId = companyId, UserId = user.Id, AgencyIds = new List<int> { second } });
-            Assert.Equal(second, Assert.Single(Context.UserAgencies.Where(x => x.ApplicationUserId == user.Id)).AgencyId);
+            Assert.Equal(new[] { second, foreign }, Context.UserAgencies.Where(x => x.ApplicationUserId == user.Id).Select(x => x.AgencyId).OrderBy(x => x).ToList());
 
             var refused = Agencies.GrandUserPermission(new AgencyUserRegisterModel { CompanyId = companyId, UserId = user.Id, AgencyIds = new List<int> { foreign } });
             Assert.Equal(HttpStatusCode.BadRequest, refused.StatusCode);
-            Assert.Equal(second, Assert.Single(Context.UserAgencies.Where(x => x.ApplicationUserId == user.Id)).AgencyId);
         }
     }
 }

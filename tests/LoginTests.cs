@@ -78,11 +78,15 @@ namespace Garvilor.User.Tests
             var zalo = (UserViewModel)(await Users.ZaloLoginAsync(login)).Data;
 
             Assert.Equal(("Nguyễn An", "https://img/fb.png"), (facebook.FullName, facebook.Avatar));
-            Assert.Equal(facebook.Id, ReadToken(facebook.Token).Claims.Single(x => x.Type == "id").Value);
+            Assert.Equal((facebook.Id, "Basic"), (ReadToken(facebook.Token).Claims.Single(x => x.Type == "id").Value, ReadToken(facebook.Token).Claims.Single(x => x.Type == "role").Value));
             Assert.Equal(("Trần Bình", 1990, 12, (short)1), (zalo.FullName, zalo.BirthDay.Year, zalo.BirthDay.Month, zalo.Gender));
             var users = Context.ApplicationUsers.ToList();
             Assert.Equal(2, users.Count);
             Assert.True(await Get<UserManager<ApplicationUser>>().IsInRoleAsync(users.Single(x => x.FaceBookId == "fb-1"), "Basic"));
+
+            Users.InActive(users.Single(x => x.ZaloId == "zl-1").Id);
+            var locked = await Users.ZaloLoginAsync(login);
+            Assert.Equal((HttpStatusCode.NotFound, null), (locked.StatusCode, locked.Data));
 
             login.Token = "unknown";
             Assert.Equal(HttpStatusCode.FailedDependency, (await Users.FacebookLoginAsync(login)).StatusCode);

@@ -23,7 +23,8 @@ namespace Garvilor.User.Service
             services.AddDbContext<GarvilorContext>(configureDatabase);
             services.AddIdentityCore<ApplicationUser>()
                 .AddRoles<IdentityRole<int>>()
-                .AddEntityFrameworkStores<GarvilorContext>();
+                .AddEntityFrameworkStores<GarvilorContext>()
+                .AddDefaultTokenProviders();
             services.AddIdentityServer().AddSigningCredential(signingCredentials);
             services.AddAutoMapper(typeof(GarvilorProfile));
             services.AddMemoryCache();

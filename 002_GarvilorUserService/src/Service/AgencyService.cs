@@ -109,7 +109,7 @@ namespace Garvilor.User.Service.Service
 
 
             var userAgency = _context.UserAgencies
-                .Where(x => x.ApplicationUserId == model.UserId)
+                .Where(x => x.ApplicationUserId == model.UserId && existing.Contains(x.AgencyId))
                 .ToList();
 
             var removes = userAgency.Where(x => !model.AgencyIds.Contains(x.AgencyId));

@@ -420,6 +420,12 @@ namespace Garvilor.User.Service.Service
             }
             else
             {
+                if (user.InActive)
+                {
+                    result.StatusCode = HttpStatusCode.NotFound;
+                    result.Message = "Tài khoản không tồn tại hoặc chưa được kích hoạt.";
+                    return result;
+                }
                 bool updated = string.IsNullOrEmpty(user.UserName) || user.IsZaloUser == false;
                 if (string.IsNullOrEmpty(user.UserName))
                 {
@@ -464,6 +470,12 @@ namespace Garvilor.User.Service.Service
             }
             else
             {
+                if (user.InActive)
+                {
+                    result.StatusCode = HttpStatusCode.NotFound;
+                    result.Message = "Tài khoản không tồn tại hoặc chưa được kích hoạt.";
+                    return result;
+                }
                 bool updated = string.IsNullOrEmpty(user.UserName) || user.IsZaloUser == false;
                 if (string.IsNullOrEmpty(user.UserName))
                 {
@@ -516,6 +528,12 @@ namespace Garvilor.User.Service.Service
             }
             else
             {
+                if (user.InActive)
+                {
+                    result.StatusCode = HttpStatusCode.NotFound;
+                    result.Message = "Tài khoản không tồn tại hoặc chưa được kích hoạt.";
+                    return result;
+                }
                 bool updated = string.IsNullOrEmpty(user.UserName) || user.IsZaloUser == false;
                 if (string.IsNullOrEmpty(user.UserName))
                 {
@@ -687,7 +705,11 @@ namespace Garvilor.User.Service.Service
             var userId = UserUtils.GetUserId();
             var contact = _context.Contacts.Where(x => x.Id == contactId
                     && x.CreateBy == userId)
-                .First();
+                .FirstOrDefault();
+            if (contact == null)
+            {
+                return GarvilorActionResultUtil.NotFound();
+            }
 
             model.Map(contact);
             _context.SaveChanges();
@@ -715,7 +737,11 @@ namespace Garvilor.User.Service.Service
             var createdBy = UserUtils.GetUserId();
             var contact = _context.Contacts
                 .Where(x => x.Id == id && x.CreateBy == createdBy)
-                .First();
+                .FirstOrDefault();
+            if (contact == null)
+            {
+                return GarvilorActionResultUtil.NotFound();
+            }
 
             var model = _mapper.Map<ContactModel>(contact);
             var result = new GarvilorActionResult
@@ -731,7 +757,11 @@ namespace Garvilor.User.Service.Service
             var createdBy = UserUtils.GetUserId();
             var contact = _context.Contacts
                 .Where(x => x.Id == id && x.CreateBy == createdBy)
-                .First();
+                .FirstOrDefault();
+            if (contact == null)
+            {
+                return GarvilorActionResultUtil.NotFound();
+            }
 
             var result = new GarvilorActionResult();
             if (contact.Self)
@@ -867,6 +897,7 @@ namespace Garvilor.User.Service.Service
             _context.SaveChanges();
             await _userManager.UpdateSecurityStampAsync(user);
             await _userManager.AddToRoleAsync(user, "Basic");
+            _context.SaveChanges();
             return result;
         }
 
@@ -934,8 +965,8 @@ namespace Garvilor.User.Service.Service
                     result.Message = "Token không hợp lệ.";
                     return result;
                 }
-                await _userManager.RemovePasswordAsync(user);
-                var resultRemoveResult = await _userManager.AddPasswordAsync(user, model.Password);
+                var resetToken = await _userManager.GeneratePasswordResetTokenAsync(user);
+                var resultRemoveResult = await _userManager.ResetPasswordAsync(user, resetToken, model.Password.Trim());
                 if (resultRemoveResult.Succeeded)
                 {
                     result.StatusCode = HttpStatusCode.OK;
