@@ -1101,7 +1101,7 @@ namespace Garvilor.User.Service.Service
 
             var expire = Convert.ToInt32(TimeSpan.FromDays(7).TotalSeconds);
             var token = await _tools.IssueClientJwtAsync(
-                clientId: IdentitySeverConfig.GARVILOR_SCOPE_DEFAULT,
+                clientId: IdentityServerConfig.GARVILOR_SCOPE_DEFAULT,
                 lifetime: expire,
                 audiences: new string[] { IdentityServerConstants.StandardScopes.OpenId, "garvilor.app" },
                 scopes: new string[] { "garvilor.app" },

@@ -1,6 +1,6 @@
 namespace Garvilor.User.Infrastructure.Config
 {
-    public static class IdentitySeverConfig
+    public static class IdentityServerConfig
     {
         /// <summary>
         /// The client id put in the tokens that UsersService issues.
