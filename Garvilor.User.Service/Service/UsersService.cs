@@ -196,11 +196,11 @@ namespace Garvilor.User.Service.Service
                 actionResult = GarvilorActionResultUtil.NotFound();
                 return actionResult;
             }
-            var nomitatedUserEmail = model.Email?.Trim()?.ToUpper();
-            if (!string.IsNullOrEmpty(model.Email) && nomitatedUserEmail != user.NormalizedEmail)
+            var normalizedEmail = model.Email?.Trim()?.ToUpper();
+            if (!string.IsNullOrEmpty(model.Email) && normalizedEmail != user.NormalizedEmail)
             {
                 var userByEmail = _context.ApplicationUsers
-                    .FirstOrDefault(x => x.NormalizedEmail == nomitatedUserEmail);
+                    .FirstOrDefault(x => x.NormalizedEmail == normalizedEmail);
                 if (userByEmail != null && user.Id != userByEmail.Id)
                 {
                     actionResult.StatusCode = HttpStatusCode.Conflict;
@@ -223,7 +223,7 @@ namespace Garvilor.User.Service.Service
             user.BirthDay = model.BirthDay;
             user.PersonalNumber = model.PersonalNumber;
             user.Email = model.Email?.Trim();
-            user.NormalizedEmail = nomitatedUserEmail;
+            user.NormalizedEmail = normalizedEmail;
             user.PhoneNumber = UserUtils.GetPhoneNumber(model.PhoneNumber);
             user.Address = model.Address;
             user.Ward = StringUtils.GetNullIfEmpty(model.Ward);
@@ -864,7 +864,7 @@ namespace Garvilor.User.Service.Service
             var user = _context
                 .ApplicationUsers
                 .Where(x => x.Id == userId)
-                .Select(_ => new { _.ApplicationId })
+                .Select(x => new { x.ApplicationId })
                 .First();
             if (model.Actived)
             {
@@ -966,8 +966,8 @@ namespace Garvilor.User.Service.Service
                     return result;
                 }
                 var resetToken = await _userManager.GeneratePasswordResetTokenAsync(user);
-                var resultRemoveResult = await _userManager.ResetPasswordAsync(user, resetToken, model.Password.Trim());
-                if (resultRemoveResult.Succeeded)
+                var resetResult = await _userManager.ResetPasswordAsync(user, resetToken, model.Password.Trim());
+                if (resetResult.Succeeded)
                 {
                     result.StatusCode = HttpStatusCode.OK;
                     result.Message = "Đổi mật khẩu thành công";
@@ -1020,24 +1020,24 @@ namespace Garvilor.User.Service.Service
 
         private async Task SendOTP(string phone)
         {
-            var sMSOTP = _context.SMSOTP.Where(x => x.Phone == phone).SingleOrDefault();
-            if (sMSOTP == null)
+            var smsOtp = _context.SMSOTP.Where(x => x.Phone == phone).SingleOrDefault();
+            if (smsOtp == null)
             {
-                sMSOTP = new SMSOTP
+                smsOtp = new SMSOTP
                 {
                     Id = Guid.NewGuid(),
                     Phone = phone
                 };
-                _context.SMSOTP.Add(sMSOTP);
+                _context.SMSOTP.Add(smsOtp);
             }
-            sMSOTP.GenerateOTPToken();
+            smsOtp.GenerateOTPToken();
             _context.SaveChanges();
             var template = AppSettingsUtil.GetAppSettingString(Constants.APPSETTINGS_SMS_OTP_TEMPLATE);
-            var content = "Ma truy cap cua ban la " + sMSOTP.OTP;
+            var content = "Ma truy cap cua ban la " + smsOtp.OTP;
             if (!string.IsNullOrEmpty(template))
             {
                 var place = "##OTP##";
-                content = template.Replace(place, sMSOTP.OTP);
+                content = template.Replace(place, smsOtp.OTP);
             }
             await initSMSBrandNameServiceProxy()
                 .SendCode(phone, Guid.NewGuid(), content);
@@ -1045,16 +1045,16 @@ namespace Garvilor.User.Service.Service
 
         public GarvilorActionResult VerifyOTP(UserIdTokenInput model)
         {
-            var sMSOTP = _context.SMSOTP.Where(x => x.Phone == model.PhoneNumber).SingleOrDefault();
+            var smsOtp = _context.SMSOTP.Where(x => x.Phone == model.PhoneNumber).SingleOrDefault();
             var result = new GarvilorActionResult();
-            if (sMSOTP == null)
+            if (smsOtp == null)
             {
                 result.StatusCode = HttpStatusCode.BadRequest;
                 result.Message = "OTP không hợp lệ hoặc đã hết hạn";
                 return result;
             }
             string phone;
-            var success = sMSOTP.VerifyOTP(model.PhoneNumber, model.OTP, out phone);
+            var success = smsOtp.VerifyOTP(model.PhoneNumber, model.OTP, out phone);
             _context.SaveChanges();
             if (success)
             {
