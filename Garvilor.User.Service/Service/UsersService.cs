@@ -1103,8 +1103,8 @@ namespace Garvilor.User.Service.Service
             var token = await _tools.IssueClientJwtAsync(
                 clientId: IdentityServerConfig.GARVILOR_SCOPE_DEFAULT,
                 lifetime: expire,
-                audiences: new string[] { IdentityServerConstants.StandardScopes.OpenId, "garvilor.app" },
-                scopes: new string[] { "garvilor.app" },
+                audiences: new string[] { IdentityServerConstants.StandardScopes.OpenId, IdentityServerConfig.GARVILOR_SCOPE_DEFAULT },
+                scopes: new string[] { IdentityServerConfig.GARVILOR_SCOPE_DEFAULT },
                 additionalClaims: claims);
             return new UserTokenResponse
             {
